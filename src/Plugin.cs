@@ -1,12 +1,14 @@
 /*
- * Entry point loaded by BepInEx: it binds the hotkey and the two after-match options, then drives
- * the other components every frame. Update runs AutoRejoinManager on every frame, and only while
- * on the main menu does it keep the menu button in place and watch the hotkey. OnGUI draws the
- * browser window and then the rejoin banner. Instance and LogSource are static so other classes
- * can reach the plugin and its logger.
+ * Entry point loaded by BepInEx: it binds the hotkey, the two after-match options and the Gold
+ * Share options, applies the Harmony patches, then drives the other components every frame. Update
+ * runs AutoRejoinManager and GoldShare on every frame, and only while on the main menu does it keep
+ * the menu button in place and watch the hotkey. OnGUI draws the browser window, the rejoin banner
+ * and the Gold Share panel. Instance and LogSource are static so other classes can reach the plugin
+ * and its logger.
  */
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace LobbyBrowser
@@ -23,6 +25,8 @@ namespace LobbyBrowser
         internal static ConfigEntry<KeyCode> ToggleKey { get; private set; }
         internal static ConfigEntry<bool> AutoRejoinHostAfterGame { get; private set; }
         internal static ConfigEntry<bool> AutoRehostAfterGame { get; private set; }
+        internal static ConfigEntry<KeyCode> GoldShareKey { get; private set; }
+        internal static ConfigEntry<bool> GoldShareAnnounce { get; private set; }
 
         private void Awake()
         {
@@ -51,6 +55,20 @@ namespace LobbyBrowser
                 "When returning to the main menu after a multiplayer game as the host, " +
                 "automatically open a new lobby for your friends.");
 
+            GoldShareKey = Config.Bind(
+                "GoldShare",
+                "GoldShareKey",
+                KeyCode.G,
+                "Hotkey to open/close the Gold Share panel in a match (None turns it off).");
+
+            GoldShareAnnounce = Config.Bind(
+                "GoldShare",
+                "GoldShareAnnounce",
+                false,
+                "Announce gold you give in the chat.");
+
+            new Harmony(PluginGuid).PatchAll();
+
             LogSource.LogInfo($"{PluginName} v{PluginVersion} loaded. Press {ToggleKey.Value} on the main menu to open Lobby Browser.");
         }
 
@@ -58,6 +76,7 @@ namespace LobbyBrowser
         {
             // Called before the main-menu check, so it also runs on every other screen.
             AutoRejoinManager.Update();
+            GoldShare.OnUpdate();
 
             if (LobbyBrowserUI.IsOnMainMenu())
             {
@@ -77,6 +96,7 @@ namespace LobbyBrowser
             // above the browser window.
             LobbyBrowserUI.Draw();
             AutoRejoinManager.DrawBanner();
+            GoldShare.Draw();
         }
     }
 }
