@@ -218,8 +218,8 @@ namespace UnityEngine
         {
             Group g = Groups.Pop();
             float height = g.FixedHeight >= 0f ? g.FixedHeight : (g.Horizontal ? g.Extent : g.Cursor) + g.PadV;
-            float width = g.Horizontal ? g.Cursor + g.PadH : g.Width + g.PadH;
             Group parent = Top;
+            float width = (g.Horizontal ? g.Cursor : parent.Horizontal ? g.Extent : g.Width) + g.PadH;
             Advance(parent, parent.Horizontal ? width : height, parent.Horizontal ? height : width);
         }
 
