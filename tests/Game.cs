@@ -1,29 +1,50 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace LobbyBrowser.Tests;
 
-/// <summary>Plays commands into a fresh run of the host program, as a player types them.</summary>
-internal static class Game
+/// <summary>A fresh run of the host program, played with typed commands as a player would.</summary>
+internal sealed class Game : IDisposable
 {
+    private readonly Process _host;
+    private readonly Task<string> _errors;
+
+    public Game(string? configDir = null)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MuckHost.dll"));
+        start.ArgumentList.Add(configDir ?? NewConfigDir());
+        _host = Process.Start(start)!;
+        _errors = _host.StandardError.ReadToEndAsync();
+    }
+
+    /// <summary>Types the commands and returns what the host printed for them.</summary>
+    public string Do(params string[] commands)
+    {
+        foreach (string c in commands.Append("# done")) _host.StandardInput.WriteLine(c);
+        var output = new StringBuilder();
+        for (string? line = _host.StandardOutput.ReadLine(); line != null && line != "> # done"; line = _host.StandardOutput.ReadLine())
+            output.Append(line).Append('\n');
+        Assert.DoesNotContain("error:", output.ToString());
+        return output.ToString();
+    }
+
+    public void Dispose()
+    {
+        _host.StandardInput.Close();
+        _host.WaitForExit();
+        Assert.Equal("", _errors.Result);
+    }
+
     public static string NewConfigDir() => Directory.CreateTempSubdirectory("lobbybrowser-").FullName;
 
     public static string Play(params string[] commands) => PlayIn(NewConfigDir(), commands);
 
     public static string PlayIn(string configDir, params string[] commands)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MuckHost.dll"));
-        start.ArgumentList.Add(configDir);
-        using Process host = Process.Start(start)!;
-        Task<string> errors = host.StandardError.ReadToEndAsync();
-        foreach (string c in commands) host.StandardInput.WriteLine(c);
-        host.StandardInput.Close();
-        string output = host.StandardOutput.ReadToEnd();
-        host.WaitForExit();
-        Assert.Equal("", errors.Result);
-        Assert.DoesNotContain("error:", output);
-        return output;
+        using var game = new Game(configDir);
+        return game.Do(commands);
     }
 
     /// <summary>What the last run of this command printed.</summary>

@@ -52,6 +52,7 @@ internal sealed class Host
     public string Run(string line)
     {
         string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (line.Trim().StartsWith("#")) return "";
         string rest = w.Length > 1 ? line.Trim().Substring(w[0].Length).Trim() : "";
         try
         {
