@@ -62,7 +62,7 @@ internal sealed class Host
                 case "frames": for (int i = int.Parse(w[1]); i > 0; i--) Frame(); break;
                 case "key": _keys.Add(Enum.Parse<KeyCode>(w[1], true)); break;
                 case "click": Click(rest); break;
-                case "type": Type(rest); break;
+                case "type": TypeText(rest); break;
                 case "screen": Screen(); break;
                 case "menu": if (_match != null) EndMatch(); else ShowMenu(); break;
                 case "friend": AddFriend(w); break;
@@ -92,8 +92,7 @@ internal sealed class Host
     private void Print(string text) => _out.WriteLine(text);
 
     private static IEnumerable<MonoBehaviour> Behaviours() =>
-        GameObject.All.ToList().Where(g => g.activeInHierarchy)
-            .SelectMany(g => g.GetComponentsInChildren<MonoBehaviour>(false).Where(b => b.gameObject == g && b.enabled)).ToList();
+        GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MonoBehaviour>()).Where(b => b.enabled).ToList();
 
     private void Frame()
     {
@@ -139,7 +138,7 @@ internal sealed class Host
         else Print($"error: no control \"{text}\" was drawn");
     }
 
-    private void Type(string text)
+    private void TypeText(string text)
     {
         if (GUI.Drawn.Any(d => d.Kind == "field")) _typed = text;
         else Print("error: no text field was drawn");

@@ -90,6 +90,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive) =>
             GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
