@@ -56,7 +56,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
         public override string Serialized => Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -85,7 +84,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
+            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = defaultValue };
             bool known = _saved.TryGetValue(section + "." + key, out string text);
             if (known)
             {

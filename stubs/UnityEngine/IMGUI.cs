@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, KeyDown, Repaint, Layout, Used }
+    public enum EventType { MouseDown, Repaint, Layout, Used }
 
     public class Event
     {
@@ -76,7 +76,7 @@ namespace UnityEngine
 
     public class GUISkin
     {
-        public GUIStyle label = new GUIStyle(), button = new GUIStyle(), box = new GUIStyle(), textField = new GUIStyle();
+        public GUIStyle label = new GUIStyle();
     }
 
     /// <summary>One control drawn on the last Repaint: its kind, text, rect on screen and whether it was enabled.</summary>

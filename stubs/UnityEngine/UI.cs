@@ -46,8 +46,5 @@ namespace TMPro
         public string text { get; set; } = "";
     }
 
-    public class TMP_InputField : MonoBehaviour
-    {
-        public string text { get; set; } = "";
-    }
+    public class TMP_InputField : MonoBehaviour { }
 }

@@ -103,7 +103,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, _pixels.Length);
         public void Apply() { }
     }
