@@ -60,5 +60,9 @@ internal sealed class Game : IDisposable
     /// <summary>The sequence number of the first gift in my published lobby data.</summary>
     public static string GiftSeq(string output) => Regex.Match(Last(output, "data"), @"lb\.gold: 1\|\d+\|(\d+):").Groups[1].Value;
 
+    /// <summary>I am client pid 1 in Bob's lobby; Ann (pid 2) runs the plug-in and gets a pending gift of 10.</summary>
+    public static readonly string[] ClientGivesAnn10 = { "match client Bob", "player Ann", "gold 100", "member 2 1|2|||||0", "frames 5", "key G", "frames 1",
+        "click GIVE 10", "frames 2" };
+
     public static readonly string[] HostWithAnnAndBob = { "match host Me", "player Ann", "player Bob", "gold 100", "frames 1", "key G", "frames 1" };
 }

@@ -3,13 +3,10 @@ namespace LobbyBrowser.Tests;
 /// <summary>The lobby member-data gift protocol, played against teammates who run the plug-in.</summary>
 public class GiftProtocolTests
 {
-    /// <summary>I am client pid 1 in Bob's lobby; Ann (pid 2) runs the plug-in and gets a pending gift of 10.</summary>
     private static (Game Game, string Seq) PendingGiftToAnn()
     {
         var game = new Game();
-        string sent = game.Do("match client Bob", "player Ann", "gold 100", "member 2 1|2|||||0", "frames 5", "key G", "frames 1",
-            "click GIVE 10", "frames 2", "data");
-        return (game, Game.GiftSeq(sent));
+        return (game, Game.GiftSeq(game.Do(Game.ClientGivesAnn10.Append("data").ToArray())));
     }
 
     [Fact]

@@ -22,8 +22,7 @@ public class GoldShareTests
     public void ClientGiveThroughTheLobbyIsPendingUntilAcked()
     {
         using var game = new Game();
-        string sent = game.Do("match client Bob", "player Ann", "gold 100", "member 2 1|2|||||0", "frames 5", "key G", "frames 1",
-            "click GIVE 10", "frames 2", "screen", "data");
+        string sent = game.Do(With(Game.ClientGivesAnn10, "screen", "data"));
         string seq = Game.GiftSeq(sent);
         Assert.Contains("Sending 10 gold to Ann… waiting for them to confirm.", Game.Last(sent, "screen"));
         Assert.Contains("label \"12 m · Sending 10…\"", Game.Last(sent, "screen"));
