@@ -7,14 +7,15 @@ public class GoldShareTests
     [Fact]
     public void HostGiveDeliversCoinsToTheTeammate()
     {
-        string output = Game.Play(With(Game.HostWithAnnAndBob, "screen", "click GIVE 10", "frames 1", "screen", "state"));
+        string output = Game.Play(With(Game.HostWithAnnAndBob, "screen", "click GIVE 10", "frames 1", "screen", "click GIVE 10 #2", "frames 1", "state"));
         string panel = output.Split("> screen\n")[1];
         Assert.Contains("label \"Ann\"", panel);
         Assert.Contains("label \"12 m · direct\"", panel);
         Assert.Contains("Sent 10 gold to Ann.", Game.Last(output, "screen"));
         string state = Game.Last(output, "state");
-        Assert.Contains("gold: 90", state);
+        Assert.Contains("gold: 80", state);
         Assert.Contains("player 1 Ann received 10", state);
+        Assert.Contains("player 2 Bob received 10", state);
         Assert.DoesNotContain("dropped object", state);
     }
 
@@ -51,13 +52,14 @@ public class GoldShareTests
     public void AmountKeepsDigitsOnlyClampsToMyGoldAndZeroGivesNothing()
     {
         string output = Game.Play(With(Game.HostWithAnnAndBob, "gold 40", "type 1x5", "frames 1", "screen", "type 100", "frames 1", "screen",
-            "type 0", "frames 1", "screen", "click GIVE", "frames 1", "state"));
+            "type", "frames 1", "screen", "type 0", "frames 1", "screen", "click GIVE", "frames 1", "state"));
         string[] shown = output.Split("> screen\n");
         Assert.Contains("field \"15\"", shown[1]);
         Assert.Contains("control \"GIVE 15\"", shown[1]);
         Assert.Contains("control \"GIVE 40\"", shown[2]);
-        Assert.Contains("control \"GIVE\" (", shown[3]);
-        Assert.Contains("disabled", shown[3].Split('\n').First(l => l.StartsWith("control \"GIVE\"")));
+        Assert.Contains("field \"\"", shown[3]);
+        Assert.Contains("control \"GIVE\" (", shown[4]);
+        Assert.Contains("disabled", shown[4].Split('\n').First(l => l.StartsWith("control \"GIVE\"")));
         Assert.Contains("gold: 40", Game.Last(output, "state"));
         Assert.Contains("player 1 Ann received 0", Game.Last(output, "state"));
     }

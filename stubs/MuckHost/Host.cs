@@ -131,7 +131,9 @@ internal sealed class Host
 
     private void Click(string text)
     {
-        DrawnControl c = GUI.Drawn.FirstOrDefault(d => d.Text == text && d.Kind != "label");
+        int hash = text.LastIndexOf(" #"), nth = 1;
+        if (hash > 0 && int.TryParse(text.Substring(hash + 2), out int n)) { text = text.Substring(0, hash); nth = n; }
+        DrawnControl c = GUI.Drawn.Where(d => d.Text == text && d.Kind != "label").Skip(nth - 1).FirstOrDefault();
         if (c != null) { _click = c.Rect.center; return; }
         Button ui = MenuButtons().FirstOrDefault(m => m.Label == text && m.Button.gameObject.activeInHierarchy).Button;
         if (ui != null) _uiClick = ui;

@@ -103,7 +103,7 @@ namespace UnityEngine
 
         internal static void Record(string kind, string text, Rect local)
         {
-            if (Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text)) return;
+            if (Event.current.type != EventType.Repaint || (string.IsNullOrEmpty(text) && kind != "field")) return;
             Drawn.Add(new DrawnControl { Kind = kind, Text = text, Enabled = enabled,
                 Rect = new Rect(local.x + _offset.x, local.y + _offset.y, local.width, local.height) });
         }
