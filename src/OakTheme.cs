@@ -225,13 +225,14 @@ namespace LobbyBrowser
                 TextPrimary, 13, FontStyle.Bold);
 
             // Styles the clickable toggle label: it looks like a plain label and its text turns
-            // gold on hover.
+            // gold on hover. IMGUI ignores a state that has no background, so hover gets a
+            // transparent one.
             ToggleTextStyle = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 13,
                 alignment = TextAnchor.MiddleLeft,
                 normal = { textColor = TextPrimary },
-                hover = { textColor = TextGold }
+                hover = { background = MakeSolidTex(new Color(0f, 0f, 0f, 0f)), textColor = TextGold }
             };
 
             AvatarInitialStyle = new GUIStyle(GUI.skin.label)
