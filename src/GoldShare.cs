@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Text;
 using MuckModsShared;
 using UnityEngine;
-using GUIStyle = UnityEngine.GUIStyle;
 
 namespace LobbyBrowser;
 

@@ -140,8 +140,7 @@ namespace LobbyBrowser
         // null when nothing connects.
         public static string Route(int playerId)
         {
-            Steamworks.Data.Lobby lobby;
-            bool inLobby = TryGetLobby(out lobby);
+            bool inLobby = TryGetLobby(out _);
             if (HasMod(playerId) && inLobby) return "confirmed";
             if (IsHost) return "direct";
             if (_hostPid >= 0 && _hostPid != playerId && inLobby) return "via host";
@@ -295,8 +294,7 @@ namespace LobbyBrowser
         public static SendResult Send(PlayerManager pm, int amount)
         {
             if (pm == null || amount <= 0) { Warn("send aborted: no player or amount"); return SendResult.Failed; }
-            Steamworks.Data.Lobby lobby;
-            bool inLobby = TryGetLobby(out lobby);
+            bool inLobby = TryGetLobby(out _);
 
             // Their mod sees the gift and adds the coins itself.
             if (HasMod(pm.id) && inLobby) { Post(pm, amount, pm.id); return SendResult.Pending; }
@@ -375,9 +373,8 @@ namespace LobbyBrowser
             {
                 _selfTestDone = true;
                 InventoryItem coinItem = FindCoinItem();
-                Steamworks.Data.Lobby sl;
                 Log("self-test: ItemManager " + ItemManagerState() + ", coin " + (coinItem != null ? ("id " + coinItem.id) : "MISSING")
-                    + ", " + string.Format("lobby {0}, me {1}, host {2}", TryGetLobby(out sl) ? "ok" : "none", MyPid, IsHost));
+                    + ", " + string.Format("lobby {0}, me {1}, host {2}", TryGetLobby(out _) ? "ok" : "none", MyPid, IsHost));
             }
 
             float now = Time.unscaledTime;
@@ -577,8 +574,7 @@ namespace LobbyBrowser
         private static void Relay(string id, string senderName, int target, int amount)
         {
             PlayerManager pm = null;
-            PlayerManager found;
-            if (GameManager.players != null && GameManager.players.TryGetValue(target, out found)) pm = found;
+            if (GameManager.players != null) GameManager.players.TryGetValue(target, out pm);
             if (pm != null && HostDeliver(pm, amount, senderName))
             {
                 Log(string.Format("relayed gift {0}: {1} gold from {2} to {3}", id, amount, senderName, pm.username));
