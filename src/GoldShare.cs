@@ -235,11 +235,11 @@ internal static class GoldShare
                 $"{pm.username} needs LobbyBrowser, or a host with it. Use DROP.");
         }
 
-        // `took` holds text that goes into both the log and the status message when the coins
+        // `error` holds text that goes into both the log and the status message when the coins
         // can't be removed.
-        if (!GoldTransfer.TakeCoins(amount, out var took))
+        if (!GoldTransfer.TakeCoins(amount, out var error))
         {
-            return Abort("couldn't take coins: " + took, "Couldn't take your gold: " + took + ".");
+            return Abort("couldn't take coins: " + error, "Couldn't take your gold: " + error + ".");
         }
 
         // Pending goes back to the caller unchanged; the panel's nameplate shows
@@ -283,9 +283,9 @@ internal static class GoldShare
             return;
         }
 
-        if (!GoldTransfer.TakeCoins(amount, out var took))
+        if (!GoldTransfer.TakeCoins(amount, out var error))
         {
-            Abort("drop: couldn't take coins: " + took, "Couldn't take your gold: " + took + ".");
+            Abort("drop: couldn't take coins: " + error, "Couldn't take your gold: " + error + ".");
             return;
         }
 
@@ -513,8 +513,8 @@ internal static class GoldShare
         {
             // A null route means the teammate can't receive gold and gets a DROP button. Route
             // "confirmed" shows only the distance; other route names are shown after it.
-            string provider = GoldTransfer.Route(pm.id);
-            bool sendable = provider != null;
+            string route = GoldTransfer.Route(pm.id);
+            bool sendable = route != null;
             if (sendable)
             {
                 reachable.Add(pm);
@@ -529,7 +529,7 @@ internal static class GoldShare
                 ? $"{meters} m · Sending {pending}…"
                 : outcome.Length > 0 ? $"{meters} m · {outcome}"
                 : !sendable ? "No mod on their side · DROP at your feet"
-                : provider == "confirmed" ? $"{meters} m" : $"{meters} m · {provider}";
+                : route == "confirmed" ? $"{meters} m" : $"{meters} m · {route}";
 
             var avatar = MateColor(pm.username);
             GUILayout.BeginHorizontal(Ob.Row, GUILayout.Height(60f));

@@ -495,9 +495,9 @@ namespace LobbyBrowser
                 HashSet<string> cancelled = Field(parts, 5);
 
                 // Gifts that need this client to act.
-                foreach (string raw2 in parts[2].Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+                foreach (string giftText in parts[2].Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string[] f = raw2.Split(':');
+                    string[] f = giftText.Split(':');
                     // 3 fields: a gift for its target; 4: a gift for the host to relay.
                     if (f.Length != 3 && f.Length != 4) continue;
                     int seq, target, amount;

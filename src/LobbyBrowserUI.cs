@@ -39,7 +39,7 @@ namespace LobbyBrowser
         private static bool _isOpen;
         private static bool _positionInitialized;
         private static Tab _activeTab = Tab.Friends;
-        private static Rect _windowRect = new Rect(260f, 120f, 620f, 580f);
+        private static Rect _windowRect = new Rect(260f, 120f, WindowWidth, WindowHeight);
         private static Vector2 _scrollPos;
         private static string _statusText = "";
         /// <summary>

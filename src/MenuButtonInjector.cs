@@ -92,7 +92,7 @@ namespace LobbyBrowser
             }
 
             List<float> buttonYs = new List<float>();
-            RectTransform aboveRect = null;
+            RectTransform topmostRect = null;
             float topmostY = float.MinValue;
 
             for (int i = 0; i < parent.childCount; i++)
@@ -111,12 +111,12 @@ namespace LobbyBrowser
                 if (rt.anchoredPosition.y > topmostY)
                 {
                     topmostY = rt.anchoredPosition.y;
-                    aboveRect = rt;
+                    topmostRect = rt;
                 }
             }
 
             RectTransform rect = _injectedButton.transform as RectTransform;
-            if (rect == null || aboveRect == null)
+            if (rect == null || topmostRect == null)
                 return;
 
             float gap = rect.rect.height > 10f ? rect.rect.height + 8f : 62f;
@@ -132,13 +132,13 @@ namespace LobbyBrowser
             float targetY = topmostY + gap;
             // The button is only moved when it is more than 1 px off in x or y. It copies anchors,
             // pivot and size from the top button so it lines up with that button.
-            if (Mathf.Abs(rect.anchoredPosition.y - targetY) > 1f || Mathf.Abs(rect.anchoredPosition.x - aboveRect.anchoredPosition.x) > 1f)
+            if (Mathf.Abs(rect.anchoredPosition.y - targetY) > 1f || Mathf.Abs(rect.anchoredPosition.x - topmostRect.anchoredPosition.x) > 1f)
             {
-                rect.anchorMin = aboveRect.anchorMin;
-                rect.anchorMax = aboveRect.anchorMax;
-                rect.pivot = aboveRect.pivot;
-                rect.sizeDelta = aboveRect.sizeDelta;
-                rect.anchoredPosition = new Vector2(aboveRect.anchoredPosition.x, targetY);
+                rect.anchorMin = topmostRect.anchorMin;
+                rect.anchorMax = topmostRect.anchorMax;
+                rect.pivot = topmostRect.pivot;
+                rect.sizeDelta = topmostRect.sizeDelta;
+                rect.anchoredPosition = new Vector2(topmostRect.anchoredPosition.x, targetY);
             }
         }
 
